@@ -130,7 +130,7 @@ public class ModuleAsteroidResource : PartModule
 
 public class ModuleScienceLab : PartModule
 {
-    [KSPField(isPersistant = true)] public float dataStored;
+    [KSPField(isPersistant = true, guiActive = true, guiName = "Data")] public float dataStored;
     [KSPField] public float dataStorage = 750f;
     [KSPField(isPersistant = true)] public bool processingData;
     [KSPField] public int crewsRequired = 1;
