@@ -62,11 +62,17 @@ public class Part : MonoBehaviour
         return found;
     }
 
-    /// <summary>A model transform: placed at the vessel's height over the ground, pointing down.</summary>
-    public Transform FindModelTransform(string childName)
+    /// <summary>A model transform: kept at the vessel's height over the ground, pointing down.</summary>
+    public Transform FindModelTransform(string childName) => new ModelTransform { part = this, forward = Vector3.down };
+
+    private class ModelTransform : Transform
     {
-        float height = vessel != null ? (float)vessel.heightFromTerrain : 0f;
-        return new Transform { position = new Vector3(0f, height, 0f), forward = Vector3.down };
+        public Part part;
+        public override Vector3 position
+        {
+            get => new Vector3(0f, part.vessel != null ? (float)part.vessel.heightFromTerrain : 0f, 0f);
+            set { }
+        }
     }
 
     /// <summary>Draws up to the amount from the vessel's parts holding the resource with open flow; returns what it got.</summary>

@@ -160,10 +160,12 @@ namespace SimpleSampleScience.Tests
             File.WriteAllText(Path.Combine(root, "GameData", "on.cfg"), "SSS_SETTINGS\n{\n\twriteResultsSkeleton = true\n}\n");
             host = new Host(root);
             host.Load(Path.Combine(Root, "host", "saves", "landed.sfs"));
+            FlightGlobals.Bodies.Add(new CelestialBody { name = "Minmus", displayName = "Minmus" });
             Run("spacecentre");
             string results = File.ReadAllText(Path.Combine(root, "GameData", "SimpleSampleScience", "PluginData", "SSS_ResultsSkeleton.cfg"));
             Assert.Contains("KerbinSrfLandedMidLands = #SSS_Core_Kerbin_MidLands", results);
             Assert.DoesNotContain("Sun", results);
+            Assert.DoesNotContain("Minmus", results);
             string loc = File.ReadAllText(Path.Combine(root, "GameData", "SimpleSampleScience", "PluginData", "SSS_ResultsLocalization.cfg"));
             Assert.Contains("#SSS_Core_Kerbin = PLACEHOLDER: Kerbin core.", loc);
         }

@@ -42,7 +42,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        public Vector3 position;
+        public virtual Vector3 position { get; set; }
         public Vector3 forward;
     }
 
