@@ -71,11 +71,7 @@ public class BaseConverter : PartModule
         foreach (ResourceRatio r in recipe.Inputs)
         {
             double want = r.Ratio * dt, have = 0.0;
-            foreach (Part p in vessel.parts)
-            {
-                PartResource res = p.Resources[r.ResourceName];
-                if (res != null && res.flowState) have += res.amount;
-            }
+            foreach (PartResource res in part.FlowingResources(r.ResourceName)) have += res.amount;
             if (want > 0.0) share = Math.Min(share, have / want);
         }
         foreach (ResourceRatio r in recipe.Inputs) part.RequestResource(r.ResourceName, r.Ratio * dt * share);

@@ -79,16 +79,24 @@ public class Part : MonoBehaviour
     public double RequestResource(string resourceName, double demand)
     {
         double got = 0.0;
-        foreach (Part p in vessel != null ? vessel.parts : new List<Part> { this })
+        foreach (PartResource r in FlowingResources(resourceName))
         {
-            PartResource r = p.Resources[resourceName];
-            if (r == null || !r.flowState) continue;
             double take = Math.Min(demand - got, r.amount);
             r.amount -= take;
             got += take;
             if (got >= demand) break;
         }
         return got;
+    }
+
+    /// <summary>The resource in each part of the vessel (or this part alone) whose flow is open.</summary>
+    internal IEnumerable<PartResource> FlowingResources(string resourceName)
+    {
+        foreach (Part p in vessel != null ? vessel.parts : new List<Part> { this })
+        {
+            PartResource r = p.Resources[resourceName];
+            if (r != null && r.flowState) yield return r;
+        }
     }
 
     /// <summary>Adds the amount (negative: removes it) to one of this part's resources.</summary>
