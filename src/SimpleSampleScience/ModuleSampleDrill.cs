@@ -286,7 +286,7 @@ namespace SimpleSampleScience
             siteBody = body.name;
             if (ground)
             {
-                siteExperiment = "sss_coreSample";
+                siteExperiment = SampleScience.SurfaceExperimentId;
                 siteSituation = (int)ExperimentSituations.SrfLanded;
                 siteBiome = ScienceUtil.GetExperimentBiome(body, vessel.latitude, vessel.longitude);
                 siteBiomeDisplay = ScienceUtil.GetBiomedisplayName(body, siteBiome);
@@ -294,7 +294,7 @@ namespace SimpleSampleScience
             }
             else
             {
-                siteExperiment = "sss_asteroidSample";
+                siteExperiment = SampleScience.AsteroidExperimentId;
                 siteSituation = (int)ScienceUtil.GetExperimentSituation(vessel);
                 // Each asteroid becomes its own subject through its seed, e.g. seed 1234 gives the
                 // biome "Ast1234".
