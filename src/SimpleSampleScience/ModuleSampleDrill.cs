@@ -104,7 +104,7 @@ namespace SimpleSampleScience
             List<ModuleResourceHarvester> harvesters = part.FindModulesImplementing<ModuleResourceHarvester>();
             for (int i = 0; i < harvesters.Count; i++)
             {
-                if (harvesters[i].HarvesterType == HarvestTypes.Planetary && harvesters[i].ResourceName == "Ore")
+                if (harvesters[i].HarvesterType == HarvestTypes.Planetary && harvesters[i].ResourceName == ModuleSampleTank.OreName)
                 {
                     harvester = harvesters[i];
                     break;
@@ -345,7 +345,7 @@ namespace SimpleSampleScience
                     Latitude = vessel.latitude,
                     Longitude = vessel.longitude,
                     ResourceType = HarvestTypes.Planetary,
-                    ResourceName = "Ore"
+                    ResourceName = ModuleSampleTank.OreName
                 };
                 float abundance = ResourceMap.Instance.GetAbundance(request);
                 // Ore must be present and at least the stock drill's harvest threshold at the
@@ -375,7 +375,7 @@ namespace SimpleSampleScience
         {
             List<ModuleAsteroidResource> resources = asteroid.part.FindModulesImplementing<ModuleAsteroidResource>();
             for (int i = 0; i < resources.Count; i++)
-                if (resources[i].resourceName == "Ore" && resources[i].abundance > 0f) return true;
+                if (resources[i].resourceName == ModuleSampleTank.OreName && resources[i].abundance > 0f) return true;
             return false;
         }
 
