@@ -151,8 +151,8 @@ namespace SimpleSampleScience
 
             // When feeding during the study, 0.01 of free storage is enough; otherwise the lab
             // needs room for the whole remaining value before any time passes.
-            double feedPerUnit = feedDuringStudy ? 0.01 : labValueTotal - dataAdded;
-            if (labValueTotal > 0.0 && l.dataStored + feedPerUnit > l.dataStorage)
+            double roomNeeded = feedDuringStudy ? 0.01 : labValueTotal - dataAdded;
+            if (labValueTotal > 0.0 && l.dataStored + roomNeeded > l.dataStorage)
             { status = Localizer.Format("#SSS_Study_LabFull"); return null; }
 
             // Built once from the configured inputs and reused for every tick.
