@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using KSP.Localization;
 
 public class CBAttributeMapSO
 {
@@ -161,7 +162,7 @@ public class ResearchAndDevelopment : ScenarioModule
         ScienceSubject s = new ScienceSubject
         {
             id = id,
-            title = experiment.experimentTitle + " from " + body.displayName.Replace("^N", string.Empty) + " " + situation + (useBiome ? " " + displayBiome : string.Empty),
+            title = experiment.experimentTitle + " from " + body.displayName.LocalizeRemoveGender() + " " + situation + (useBiome ? " " + displayBiome : string.Empty),
             dataScale = experiment.dataScale,
             scienceCap = experiment.scienceCap,
         };
